@@ -121,7 +121,7 @@ namespace RenveNor.Foundation
                     var active = ClassService.Current;
                     // With no active class the selection starts on Tank, so the details pane
                     // always has a defined entry.
-                    _instance._selected = active == PlayerClass.Unknown ? PlayerClass.Tank : active;
+                    _instance._selected = active == PlayerClass.None ? PlayerClass.Tank : active;
                     _instance._confirm = false;
                     // Tab 3 is the tutorial; it is shown first until the tutorial has been
                     // dismissed.

@@ -1,0 +1,48 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Logging;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>Both plug-ins, loaded once per run as BepInEx loads them, from config files a user edited, in a started world.</summary>
+public sealed class GameFixture
+{
+    public static readonly string Root = Path.Combine(Path.GetTempPath(), "mods-tests-" + Guid.NewGuid().ToString("N"));
+    public static readonly string ConfigDir = Path.Combine(Root, "BepInEx", "config");
+    public List<BaseUnityPlugin> Plugins { get; }
+
+    public GameFixture()
+    {
+        Directory.CreateDirectory(ConfigDir);
+        File.WriteAllText(Path.Combine(ConfigDir, "com.examplemodder.renvenor.foundation.cfg"), "[Class Bonuses]\nClass XP multiplier = 9\nCombat class change lock = 20\n");
+        File.WriteAllText(Path.Combine(ConfigDir, "com.computer.tamedanimals.cfg"),
+            "[Taming]\nFoodRules = Neck=RawMeat,FishRaw;Troll;Greyling=NoSuchBerry;Troll=RawMeat,DeerMeat\nTamingSeconds = 10\n" +
+            "[Carts]\nHitchRange = 1\n[Controls]\nHitchKey = J + LeftControl\n");
+        Plugins = Chainloader.LoadPlugins(Root, typeof(RenveNor.Foundation.RenveNorPlugin).Assembly, typeof(Computer.TamedAnimals.Plugin).Assembly);
+        World.Start();
+    }
+
+    public static string[] Log(string text) { lock (ManualLogSource.Lines) return ManualLogSource.Lines.Where(l => l.Contains(text)).ToArray(); }
+
+    /// <summary>A fresh world with a new local player at the origin.</summary>
+    public static Player NewPlayer()
+    {
+        World.Clear();
+        World.Frame();
+        var player = World.Spawn("Player", Vector3.zero).GetComponent<Player>();
+        World.Frame();
+        return player;
+    }
+
+    /// <summary>Presses keys for one frame.</summary>
+    public static void Press(params KeyCode[] keys) { Input.Press(keys); World.Frame(); }
+}
+
+[CollectionDefinition("game")]
+public sealed class GameCollection : ICollectionFixture<GameFixture> { }
