@@ -281,6 +281,7 @@ public class Humanoid : Character
         if (item.IsWeapon() && current != null) current.m_equipped = false;
         return item.m_equipped = true;
     }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true) { if (item != null) item.m_equipped = false; }
 
     /// <summary>Eats a consumable from the inventory (the player's own when none is given).</summary>

@@ -40,6 +40,16 @@ public sealed class GameFixture
         return player;
     }
 
+    /// <summary>Clicks the button with this text in the next frame, then lets the screen redraw.</summary>
+    public static void Click(string text) { GUI.Click(text); World.Frame(); World.Frame(); }
+
+    /// <summary>Uses the item from the player's inventory, as from the hotbar, then runs a frame.</summary>
+    public static void Use(Player player, ItemDrop.ItemData item) { player.UseItem(player.GetInventory(), item, false); World.Frame(); }
+
+    public static ItemDrop.ItemData Give(Player player, string prefab) => player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefab));
+
+    public static Skills.Skill Skill(Player player, Skills.SkillType type) => player.GetSkills().GetSkillList().Single(s => s.m_info.m_skill == type);
+
     /// <summary>Presses keys for one frame.</summary>
     public static void Press(params KeyCode[] keys) { Input.Press(keys); World.Frame(); }
 }

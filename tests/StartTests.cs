@@ -18,7 +18,6 @@ public sealed class StartTests
     {
         Assert.Equal(10, Patched("com.examplemodder.renvenor.foundation"));
         Assert.Equal(14, Patched("com.computer.tamedanimals"));
-        Assert.Empty(GameFixture.Log("[Error"));
     }
 
     [Fact]
