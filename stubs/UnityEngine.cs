@@ -10,7 +10,9 @@ namespace UnityEngine
 {
     public class Object
     {
-        public string name = "";
+        string m_name = "";
+        /// <summary>A component's name is its GameObject's.</summary>
+        public string name { get => this is Component c ? c.gameObject.name : m_name; set { if (this is Component c) c.gameObject.name = value; else m_name = value; } }
         internal bool m_destroyed;
         static bool Dead(Object o) => o is null || o.m_destroyed;
         public static bool operator ==(Object a, Object b) => Dead(a) ? Dead(b) : ReferenceEquals(a, b);

@@ -23,7 +23,7 @@ public sealed class GameFixture
         File.WriteAllText(Path.Combine(ConfigDir, "com.examplemodder.renvenor.foundation.cfg"), "[Class Bonuses]\nClass XP multiplier = 9\nCombat class change lock = 20\n");
         File.WriteAllText(Path.Combine(ConfigDir, "com.computer.tamedanimals.cfg"),
             "[Taming]\nFoodRules = Neck=RawMeat,FishRaw;Troll;Greyling=NoSuchBerry;Troll=RawMeat,DeerMeat\nTamingSeconds = 10\n" +
-            "[Carts]\nHitchRange = 1\n[Controls]\nHitchKey = J + LeftControl\n");
+            "[Riding]\nSeatOffsets = Boar=0,0.85,-0.1;Troll=0,4.2,-0.3;Wolf=0,x,0\n[Carts]\nHitchRange = 1\n[Controls]\nHitchKey = J + LeftControl\n");
         Plugins = Chainloader.LoadPlugins(Root, typeof(RenveNor.Foundation.RenveNorPlugin).Assembly, typeof(Computer.TamedAnimals.Plugin).Assembly);
         World.Start();
     }
