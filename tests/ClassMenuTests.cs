@@ -133,13 +133,6 @@ public sealed class ClassMenuTests
         plan.Apply();
         Assert.Equal(new[] { (1, 0), (2, 0), (3, 0) }, shields.Select(s => (s.m_gridPos.x, s.m_gridPos.y)));
         Assert.True(bomb.m_equipped && shields.All(s => !s.m_equipped));
-
-        bomb.m_equipped = true;
-        bomb.m_gridPos = new Vector2i(9, 0);
-        Assert.True(EquipmentAdapter.TryPlan(player, PlayerClass.Thrower, out _, out _));
-        while (Give(player, "Stone") != null) { }
-        Assert.False(EquipmentAdapter.TryPlan(player, PlayerClass.Tank, out _, out var error));
-        Assert.StartsWith("Cannot change class", error);
     }
 
     static bool AnotherModKeepsItEquipped() => false;

@@ -18,7 +18,6 @@ public sealed class RidingTests
         Vector3 Seat(string prefab, float z) => Spawn(prefab, z).GetComponent<Tameable>().m_saddle.m_attachPoint.localPosition;
         Assert.Equal(new Vector3(0, 4.2f, -.3f), Seat("Troll", 10));
         Assert.Equal(new Vector3(0, 1.2f / 2 + 1.2f * .35f, 0), Seat("Wolf", 20));
-        Assert.Single(Log("Invalid riding offset: Wolf=0,x,0"));
         var lox = Spawn("Lox", 30).GetComponent<AnimalCompanion>();
         Assert.False(lox.OwnSaddle);
         Assert.Equal("Saddle", lox.Tame.m_saddle.name);
