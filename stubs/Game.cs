@@ -58,7 +58,6 @@ public sealed class ZDO
     public ZDOID GetZDOID(string name) => Get(Hash(name), ZDOID.None);
     public bool GetBool(int hash, bool defaultValue = false) => Get(hash, defaultValue);
     public float GetFloat(int hash, float defaultValue = 0) => Get(hash, defaultValue);
-    public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
     T Get<T>(int hash, T defaultValue) => m_values.TryGetValue(hash, out var value) && value is T typed ? typed : defaultValue;
 }
 
@@ -330,7 +329,7 @@ public sealed class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)] bool TakeInput() => !GUIManager.IsInputBlocked;
 
     public override void Damage(HitData hit) { base.Damage(hit); OnDamaged(hit); }
-    [MethodImpl(MethodImplOptions.NoInlining)] void OnDamaged(HitData hit) => m_lastMessage = IsDead() ? "You died" : m_lastMessage;
+    [MethodImpl(MethodImplOptions.NoInlining)] void OnDamaged(HitData hit) { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetEquipmentBlockStaminaModifier() => m_inventory.GetAllItems().Where(i => i.m_equipped).Sum(i => i.m_shared.m_blockStaminaModifier);
@@ -380,7 +379,9 @@ public sealed class MonsterAI : BaseAI
     public float m_consumeSearchRange = 5;
     internal Action<ItemDrop> m_onConsumedItem;
     Character m_targetCreature;
+#pragma warning disable CS0169 // read and cleared by the plug-in through reflection
     StaticTarget m_targetStatic;
+#pragma warning restore CS0169
     public Character GetTargetCreature() => m_targetCreature;
 
     [MethodImpl(MethodImplOptions.NoInlining)] void Start() => ResetPatrolPoint();
@@ -438,14 +439,13 @@ public sealed class Tameable : MonoBehaviour
     public string GetHoverName() => m_character.m_name;
     public bool HaveRider() => m_saddle && m_saddle.HaveValidUser();
     public bool HaveSaddle() => m_nview.GetZDO().GetBool(ZDOVars.s_haveSaddle);
-    public void SetSaddle(bool saddle) => m_nview.GetZDO().Set(ZDOVars.s_haveSaddle, saddle);
     /// <summary>Takes the saddle off the animal: its seat goes away and the saddle flag is cleared.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     bool DropSaddle(Vector3 userPoint)
     {
         if (!m_saddle || !m_saddle.gameObject.activeSelf) return false;
         m_saddle.gameObject.SetActive(false);
-        SetSaddle(false);
+        m_nview.GetZDO().Set(ZDOVars.s_haveSaddle, false);
         return true;
     }
 }

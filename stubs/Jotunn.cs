@@ -11,8 +11,8 @@ public sealed class ConfigurationManagerAttributes { public bool? IsAdminOnly; }
 
 namespace Jotunn.Utils
 {
-    public enum CompatibilityLevel { NotEnforced, EveryoneMustHaveMod }
-    public enum VersionStrictness { None, Major, Minor, Patch }
+    public enum CompatibilityLevel { EveryoneMustHaveMod }
+    public enum VersionStrictness { Patch }
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class NetworkCompatibility : Attribute
     {

@@ -32,7 +32,6 @@ namespace UnityEngine
         public bool activeSelf { get; private set; } = true;
         public Transform transform { get; }
         public GameObject(string name = "New Game Object") { this.name = name; transform = new Transform { m_gameObject = this }; m_components.Add(transform); }
-        public GameObject gameObject => this;
         public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         /// <summary>Activating wakes every component of this object and its children that has not woken yet.</summary>
@@ -49,7 +48,6 @@ namespace UnityEngine
         }
         public T GetComponent<T>() => m_components.Where(c => c).OfType<T>().FirstOrDefault();
         public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
-        public T[] GetComponentsInChildren<T>() => transform.GetComponentsInChildren<T>();
         internal override void OnDestroyed()
         {
             foreach (var child in transform.m_children.ToArray()) child.gameObject.OnDestroyed();
@@ -159,7 +157,6 @@ namespace UnityEngine
         public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator *(float d, Vector3 a) => a * d;
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-        public override string ToString() => $"({x:0.00}, {y:0.00}, {z:0.00})";
     }
 
     public struct Quaternion
@@ -177,7 +174,7 @@ namespace UnityEngine
         public static Vector3 operator *(Quaternion q, Vector3 v) { var r = q * new Quaternion(v.x, v.y, v.z, 0) * Inverse(q); return new(r.x, r.y, r.z); }
     }
 
-    public struct Matrix4x4 { Vector3 m_position, m_scale; public static Matrix4x4 TRS(Vector3 position, Quaternion rotation, Vector3 scale) => new() { m_position = position, m_scale = scale }; }
+    public struct Matrix4x4 { public static Matrix4x4 TRS(Vector3 position, Quaternion rotation, Vector3 scale) => default; }
     public struct Rect { public float x, y, width, height; public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; } }
     public struct Color { public float r, g, b, a; public Color(float r, float g, float b, float a = 1) { this.r = r; this.g = g; this.b = b; this.a = a; } public static Color white => new(1, 1, 1); }
 
@@ -197,16 +194,15 @@ namespace UnityEngine
         internal static void Advance(float dt) { deltaTime = dt; time += dt; unscaledTime += dt; }
     }
 
-    public enum KeyCode { None, Escape, Return, E, H, J, R, LeftShift, RightShift, LeftControl, LeftAlt }
+    public enum KeyCode { None, Escape, H, J, R, LeftShift, LeftControl }
 
-    /// <summary>The keyboard as the driver works it: keys pressed for the next frame, or held until released.</summary>
+    /// <summary>The keyboard as the driver works it: keys pressed together for the next frame.</summary>
     public static class Input
     {
-        static readonly HashSet<KeyCode> s_down = new(), s_held = new();
+        static readonly HashSet<KeyCode> s_down = new();
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
-        public static bool GetKey(KeyCode key) => s_down.Contains(key) || s_held.Contains(key);
+        public static bool GetKey(KeyCode key) => s_down.Contains(key);
         public static void Press(params KeyCode[] keys) => s_down.UnionWith(keys);
-        public static void Hold(KeyCode key, bool held) { if (held) s_held.Add(key); else s_held.Remove(key); }
         internal static void EndFrame() => s_down.Clear();
     }
 
