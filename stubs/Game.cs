@@ -12,7 +12,7 @@ using Object = UnityEngine.Object;
 public struct Vector2i { public int x, y; public Vector2i(int x, int y) { this.x = x; this.y = y; } }
 public static class Utils { public static string GetPrefabName(GameObject gameObject) => gameObject.name.Split('(')[0].Trim(); }
 public sealed class Localization { public static Localization instance; public string Localize(string text) => text; }
-public static class MessageHud { public enum MessageType { TopLeft, Center } }
+public static class MessageHud { public enum MessageType { Center } }
 public sealed class EffectList { }
 public sealed class StaticTarget : MonoBehaviour { }
 public sealed class HitData { public float m_damage; public float GetTotalDamage() => m_damage; }
