@@ -14,7 +14,7 @@ public sealed class ClassBonusTests
 {
     static void Become(PlayerClass target) { World.Frame(31); Assert.True(ClassService.Select(target)); }
     static float Gain(Player player, Skill type) { float before = XP(player, type); player.GetSkills().RaiseSkill(type, 1); return XP(player, type) - before; }
-    static float XP(Player player, Skill type) => player.GetSkills().GetSkillList().Find(s => s.m_info.m_skill == type)?.m_accumulator ?? 0;
+    static float XP(Player player, Skill type) => GameFixture.Skill(player, type)?.m_accumulator ?? 0;
     static ItemDrop.ItemData Item(string name, Type type, Skill skill = Skill.None) => new() { m_shared = new() { m_name = name, m_itemType = type, m_skillType = skill } };
 
     [Fact]

@@ -48,7 +48,7 @@ public sealed class GameFixture
 
     public static ItemDrop.ItemData Give(Player player, string prefab) => player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefab));
 
-    public static Skills.Skill Skill(Player player, Skills.SkillType type) => player.GetSkills().GetSkillList().Single(s => s.m_info.m_skill == type);
+    public static Skills.Skill Skill(Player player, Skills.SkillType type) => player.GetSkills().GetSkillList().SingleOrDefault(s => s.m_info.m_skill == type);
 
     /// <summary>Presses keys for one frame.</summary>
     public static void Press(params KeyCode[] keys) { Input.Press(keys); World.Frame(); }
