@@ -36,7 +36,12 @@ public sealed class ClassProgressTests
     [InlineData("<RenveNor version='1' player='42' class='1'><Class id='1'><Skill id='1' level='1' xp='NaN' /></Class></RenveNor>")]
     [InlineData("<RenveNor version='1' player='42' class='1'><Class id='1'><Skill id='1' level='1' xp='Infinity' /></Class></RenveNor>")]
     [InlineData("<RenveNor version='1' player='42' class='1'><Class id='1'><Skill id='1' level='1' xp='-0.5' /></Class></RenveNor>")]
-    [InlineData("<RenveNor version='1' player='42' class='1'><Class id='1' /><Class id='1' /></RenveNor>")]
-    [InlineData("<RenveNor version='1' player='42' class='1'><Class id='1'><Skill id='1' level='1' xp='0' /><Skill id='1' level='2' xp='0' /></Class></RenveNor>")]
     public void RejectsInvalidSaves(string text) => Assert.Throws<FormatException>(() => ClassProgress.Parse(text, 42));
+
+    [Fact]
+    public void RepeatedClassOrSkillIdThrows()
+    {
+        Assert.Throws<ArgumentException>(() => ClassProgress.Parse("<RenveNor version='1' player='42' class='1'><Class id='1' /><Class id='1' /></RenveNor>", 42));
+        Assert.Throws<ArgumentException>(() => ClassProgress.Parse("<RenveNor version='1' player='42' class='1'><Class id='1'><Skill id='1' level='1' xp='0' /><Skill id='1' level='2' xp='0' /></Class></RenveNor>", 42));
+    }
 }

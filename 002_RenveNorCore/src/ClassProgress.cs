@@ -57,7 +57,7 @@ namespace RenveNor.Core
             foreach (var classEntry in root.Elements("Class"))
             {
                 var classId = (int)classEntry.Attribute("id");
-                if (classId < 0 || classId > 8 || result.Classes.ContainsKey(classId)) throw new FormatException("Invalid saved class.");
+                if (classId < 0 || classId > 8) throw new FormatException("Invalid saved class.");
                 var skills = new Dictionary<int, SkillProgress>();
                 foreach (var skillEntry in classEntry.Elements("Skill"))
                 {
@@ -67,11 +67,10 @@ namespace RenveNor.Core
                     var experience = float.Parse((string)skillEntry.Attribute("xp"), CultureInfo.InvariantCulture);
                     // Level must lie in 0 to 100 and experience must be finite and non-negative;
                     // NaN or infinity rejects the whole save.
+                    if (!ValidNumber(level) || !ValidNumber(experience) || level > 100f) throw new FormatException("Invalid saved skill progress.");
                     // A duplicate skill id within one class throws, as does a repeated class id
-                    // above.
-                    var skillId = (int)skillEntry.Attribute("id");
-                    if (!ValidNumber(level) || !ValidNumber(experience) || level > 100f || skills.ContainsKey(skillId)) throw new FormatException("Invalid saved skill progress.");
-                    skills.Add(skillId, new SkillProgress(level, experience));
+                    // below.
+                    skills.Add((int)skillEntry.Attribute("id"), new SkillProgress(level, experience));
                 }
                 result.Classes.Add(classId, skills);
             }
