@@ -4,6 +4,7 @@ using System.Linq;
 using BepInEx.Bootstrap;
 using Computer.TamedAnimals;
 using HarmonyLib;
+using RenveNor.Core;
 using RenveNor.Foundation.Classes;
 using UnityEngine;
 using Xunit;
@@ -25,6 +26,8 @@ public sealed class StartTests
     {
         Assert.Single(GameFixture.Log("[Info   :Computer-classes] Computer-classes 0.3.1 loaded; patches active. Class Stone registration queued."));
         Assert.Single(GameFixture.Log("Registered Class Stone: "));
+        var plugin = (BepInEx.BepInPlugin)System.Attribute.GetCustomAttribute(typeof(RenveNor.Foundation.RenveNorPlugin), typeof(BepInEx.BepInPlugin));
+        Assert.Equal((PluginMetadata.Guid, PluginMetadata.Name, PluginMetadata.Version), (plugin.GUID, plugin.Name, plugin.Version));
         var file = File.ReadAllText(Path.Combine(GameFixture.ConfigDir, "com.examplemodder.renvenor.foundation.cfg"));
         Assert.Contains("# Acceptable value range: From 1 to 5\nClass XP multiplier = 5", file);
         Assert.Contains("Tank block stamina reduction = 0.15", file);
